@@ -16,6 +16,16 @@ public static partial class BatteryDrainEvmera
         internal string mId;
         internal int mVersion;
 
+        /// <summary>
+        /// Created by the host, which hands in its access to the registry.
+        /// </summary>
+        public BatteryDrainAddon(IRegistry registry)
+        {
+            mRegistry = registry;
+            mId = "BatteryDrainEvmera";
+            mVersion = 1;
+        }
+
         string IAddonV1.Id
         {
             get { return mId; }
@@ -136,6 +146,33 @@ public static partial class BatteryDrainEvmera
                     mkey1.SetValue("EnforceDisconnectedStandby", 1, Microsoft.Win32.RegistryValueKind.DWord);
                     mkey1.Close();
                     return true;
+                }
+                catch (Exception exception)
+                {
+                    LogAndTrackException(exception, "Exception in BatteryDrainEvmera", log, telemetry, addon);
+                    return false;
+                }
+            }
+
+            bool RunCommandSilently(string command, string arguments, ILoggerAdapterV1 log, ITelemetryAdapterV1 telemetry, IAddonV1 addon)
+            {
+                try
+                {
+                    log.Info(addon.Id, addon.Version, command + " " + arguments);
+                    // No shell and no window. Only exit code 0 counts as success.
+                    System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo(command, arguments);
+                    startInfo.UseShellExecute = false;
+                    startInfo.CreateNoWindow = true;
+                    using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(startInfo))
+                    {
+                        process.WaitForExit();
+                        if (process.ExitCode != 0)
+                        {
+                            log.Error(addon.Id, addon.Version, command + " " + arguments + " exited with code " + process.ExitCode);
+                            return false;
+                        }
+                        return true;
+                    }
                 }
                 catch (Exception exception)
                 {

@@ -46,7 +46,8 @@ namespace Addon.Common
             
             public override Unit Invoke(ILoggerAdapterV1 logger)
             {
-                throw new NotSupportedException();
+                logger.Log(addon, details);
+                return null;
             }
         }
 
@@ -91,7 +92,8 @@ namespace Addon.Common
             
             public override Unit Invoke(ITelemetryAdapterV1 telemetry)
             {
-                throw new NotSupportedException();
+                telemetry.TrackAddon(addon, details);
+                return null;
             }
         }
 

@@ -47,7 +47,7 @@ namespace Addon.Common
                 }
 
                 // log that executable is being launched
-                var msg = PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Starting executable: %s")).Invoke(executablePath);
+                var msg = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Starting executable: %s")).Invoke(executablePath);
                 // The start is logged after the telemetry call and before the launch, so a run
                 // that hangs or fails to launch still leaves the path in the log.
                 OptionModule.Iterate(
@@ -83,7 +83,7 @@ namespace Addon.Common
                                         }
 
                                         // log that executable has completed
-                                        var completionMsg = PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<int, string>, Unit, string, string, int>("Executable has completed with exit code: %d")).Invoke(exitCode);
+                                        var completionMsg = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<int, string>, Unit, string, string, int>("Executable has completed with exit code: %d")).Invoke(exitCode);
                                         // The exit code is logged for every completed run, whether
                                         // or not trackAddon is set and whether the code counts as
                                         // success.
@@ -117,7 +117,7 @@ namespace Addon.Common
                                         // "Exit Code: 3".
                                         return either.ReturnFrom(exitCode == 0
                                                                     ? FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null)
-                                                                    : FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(Tuple.Create("driver_install_failure", FSharpOption<string>.Some(PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<int, string>, Unit, string, string, int>("Exit Code: %d")).Invoke(exitCode))))));
+                                                                    : FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(Tuple.Create("driver_install_failure", FSharpOption<string>.Some(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<int, string>, Unit, string, string, int>("Exit Code: %d")).Invoke(exitCode))))));
                                     })
                                    );
             }

@@ -19,6 +19,11 @@ namespace Addon.Common
             internal CollectDeviceChildren()
             {
             }
+
+            public override FSharpList<DeviceV1> Invoke(DeviceV1 child)
+            {
+                return flattenDeviceTree(child);
+            }
         }
 
         [Serializable]
@@ -26,6 +31,11 @@ namespace Addon.Common
         {
             internal CollectPropertyChildren()
             {
+            }
+
+            public override FSharpList<DevicePropertyV1> Invoke(DevicePropertyV1 child)
+            {
+                return flattenPropertyTree(child);
             }
         }
         

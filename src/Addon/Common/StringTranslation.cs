@@ -37,7 +37,7 @@ namespace Addon.Common
                 {
                     string contents = _arg2.ReadToEnd();
                     // The file's root must be a JSON array of items.
-                    IJsonDocument[] items = JsonRuntime.ConvertArray<IJsonDocument>(JsonDocument.Create(new StringReader(contents), ""), (t) => t);
+                    IJsonDocument[] items = JsonRuntime.ConvertArray<IJsonDocument>(JsonDocument.Create(new StringReader(contents)), (t) => t);
 
                     // Takes the first item whose name matches and reads its translations array. It
                     // then takes the first entry whose language matches and returns its subString.
