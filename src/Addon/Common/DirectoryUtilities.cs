@@ -12,7 +12,6 @@ using Microsoft.FSharp.Core.CompilerServices;
 using FSharp.Data;
 using FSharpx;
 using FSharpx.Collections;
-using d.j.Common;
 
 namespace Addon.Common
 {

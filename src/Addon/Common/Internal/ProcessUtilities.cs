@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using FSharpx;
 
-namespace d.j.Common
+namespace Addon.Common.Internal
 {
     static class ProcessUtilities
     {

@@ -5,7 +5,7 @@ using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Core.CompilerServices;
 
-namespace d.j.Common
+namespace Addon.Common.Internal
 {
     [CompilationMapping(SourceConstructFlags.Module)]
     internal static class DownloadUtilities

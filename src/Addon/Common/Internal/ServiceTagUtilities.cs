@@ -3,7 +3,7 @@ using FSharp.Data;
 using FSharpx;
 using Microsoft.FSharp.Core;
 
-namespace d.j.Common {
+namespace Addon.Common.Internal {
     /// <summary>
     /// Holds one shared FSharpx EitherBuilder so callers chain Choice-returning steps; the first
     /// failure short-circuits the remaining steps.
