@@ -114,9 +114,9 @@ namespace Addon.Common
         /// first, and replies to GetAdapters with what it keeps.
         /// </summary>
         [Serializable]
-        internal sealed class ly : FSharpFunc<FSharpMailboxProcessor<LoadParameterMsgs>, FSharpAsync<Unit>>
+        internal sealed class ParameterStateLoop : FSharpFunc<FSharpMailboxProcessor<LoadParameterMsgs>, FSharpAsync<Unit>>
         {
-            internal ly()
+            internal ParameterStateLoop()
             {
             }
 
@@ -175,7 +175,7 @@ namespace Addon.Common
         /// throws.
         /// </summary>
         [CompilationArgumentCounts(new int[] {1, 1, 1})]
-        public static R nc<T, R>(FSharpx.Choice.EitherBuilder builder, T resource, FSharpFunc<T, R> body) where T : IDisposable
+        public static R useResource<T, R>(FSharpx.Choice.EitherBuilder builder, T resource, FSharpFunc<T, R> body) where T : IDisposable
         {
             // The builder's own Using runs body before its finally is in place, so the resource
             // is disposed here.

@@ -7,7 +7,7 @@ namespace Addon.Common.Internal
         /// The worker starts when this class's static fields initialize, and null passes no
         /// cancellation token, so nothing here can stop it.
         /// </summary>
-        internal static readonly Microsoft.FSharp.Control.FSharpMailboxProcessor<Addon.Common.Utilities.LoadParameterMsgs> ParameterLoader = Microsoft.FSharp.Control.FSharpMailboxProcessor<Addon.Common.Utilities.LoadParameterMsgs>.Start(new Addon.Common.Utilities.ly(), null);
+        internal static readonly Microsoft.FSharp.Control.FSharpMailboxProcessor<Addon.Common.Utilities.LoadParameterMsgs> ParameterLoader = Microsoft.FSharp.Control.FSharpMailboxProcessor<Addon.Common.Utilities.LoadParameterMsgs>.Start(new Addon.Common.Utilities.ParameterStateLoop(), null);
     }
 
     internal static class Condition
