@@ -53,14 +53,14 @@ public static partial class BatteryDrainEvmera
             // RunAsync reads the logger and telemetry adapters back from this state. Without this
             // post it finds none and does nothing.
             Utilities.parameterStateV1.Post(Utilities.LoadParameterMsgs.NewLoad(loadParameters));
-            string p1 = "SYSTEM\\ControlSet001\\Control\\Power";
-            string p2 = "EnforceDisconnectedStandby";
+            string powerKeyPath = "SYSTEM\\ControlSet001\\Control\\Power";
+            string valueName = "EnforceDisconnectedStandby";
             
             // Load succeeds only when EnforceDisconnectedStandby is absent. A machine that already
             // has the value, whatever its data, is reported as not targeted.
-            bool b = mRegistry.RegistryKeyExistsLocalMachine(p1, p2);
+            bool valueExists = mRegistry.RegistryKeyExistsLocalMachine(powerKeyPath, valueName);
             
-            if (!b)
+            if (!valueExists)
             {
                 // Success carries an empty message. Only the declining case explains itself.
                 return new Tuple<bool, string>(true, "");
@@ -86,7 +86,7 @@ public static partial class BatteryDrainEvmera
         {
             // Id and Version are explicit interface members, so the lambdas below reach them
             // through this interface-typed reference.
-            IAddonV1 THIS = this;
+            IAddonV1 addon = this;
             // Delay defers the body until the async is started, so nothing is read or written when
             // RunAsync merely returns.
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FSharpFunc<Unit, Microsoft.FSharp.Control.FSharpAsync<Unit>>.FromConverter((unitVar) =>
@@ -104,9 +104,9 @@ public static partial class BatteryDrainEvmera
                 
                 // RunPowerCfg is wrapped in a function, so the Bind decides whether it runs.
                 // task_complete is tracked only when the combined result is true.
-                if (Condition.condition.Bind(SetRegistryValue(loadParams.loggerAdapter, loadParams.telemetryAdapter, THIS), FSharpFunc<Unit, bool>.FromConverter((_arg3) => RunPowerCfg(loadParams.loggerAdapter, loadParams.telemetryAdapter, THIS))))
+                if (Condition.condition.Bind(SetRegistryValue(loadParams.loggerAdapter, loadParams.telemetryAdapter, addon), FSharpFunc<Unit, bool>.FromConverter((_arg3) => RunPowerCfg(loadParams.loggerAdapter, loadParams.telemetryAdapter, addon))))
                 {
-                    loadParams.telemetryAdapter.TrackAddonAction(THIS.Id, THIS.Version, "task_complete", null, null);
+                    loadParams.telemetryAdapter.TrackAddonAction(addon.Id, addon.Version, "task_complete", null, null);
                 }
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
             }));
@@ -140,11 +140,11 @@ public static partial class BatteryDrainEvmera
                     telemetry.TrackAddonAction(addon.Id, addon.Version, "set_registry_value", FSharpOption<string>.Some("SYSTEM\\ControlSet001\\Control\\Power\\EnforceDisconnectedStandby: 1"), null);
                     // Opened writable, which needs write access to HKLM. A missing key gives null.
                     // The resulting exception is caught below and the method returns false.
-                    Microsoft.Win32.RegistryKey mkey1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\ControlSet001\\Control\\Power", true);
+                    Microsoft.Win32.RegistryKey powerKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\ControlSet001\\Control\\Power", true);
                     // Stored as a DWORD of 1. This is the same value whose presence makes Load
                     // decline.
-                    mkey1.SetValue("EnforceDisconnectedStandby", 1, Microsoft.Win32.RegistryValueKind.DWord);
-                    mkey1.Close();
+                    powerKey.SetValue("EnforceDisconnectedStandby", 1, Microsoft.Win32.RegistryValueKind.DWord);
+                    powerKey.Close();
                     return true;
                 }
                 catch (Exception exception)
@@ -189,10 +189,7 @@ public static partial class BatteryDrainEvmera
                     // then reactivates the current scheme so the new indexes take effect. Each
                     // later command sits in a deferred function, leaving the Bind to decide
                     // whether it runs.
-                    bool fFlag = Condition.condition.Bind(RunCommandSilently("powercfg", "/setdcvalueindex scheme_current sub_none F15576E8-98B7-4186-B944-EAFA664402D9 0", log,telemetry,addon), FSharpFunc<Unit, bool>.FromConverter((_arg1) => Condition.condition.Bind(RunCommandSilently("powercfg", "/setacvalueindex scheme_current sub_none F15576E8-98B7-4186-B944-EAFA664402D9 0", log,telemetry,addon), FSharpFunc<Unit, bool>.FromConverter((_arg2) => RunCommandSilently("powercfg", "/s scheme_current", log,telemetry,addon)))));
-
-                    return fFlag;
-                
+                    return Condition.condition.Bind(RunCommandSilently("powercfg", "/setdcvalueindex scheme_current sub_none F15576E8-98B7-4186-B944-EAFA664402D9 0", log,telemetry,addon), FSharpFunc<Unit, bool>.FromConverter((_arg1) => Condition.condition.Bind(RunCommandSilently("powercfg", "/setacvalueindex scheme_current sub_none F15576E8-98B7-4186-B944-EAFA664402D9 0", log,telemetry,addon), FSharpFunc<Unit, bool>.FromConverter((_arg2) => RunCommandSilently("powercfg", "/s scheme_current", log,telemetry,addon)))));
                 }
                 catch (Exception exception)
                 {
