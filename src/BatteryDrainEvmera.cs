@@ -37,17 +37,16 @@ public static partial class BatteryDrainEvmera
         }
 
         /// <summary>
-        /// &lt;summary>
         /// The load method is called by Reaver directly after construction.Perform tasks you need to prepare for the Run method to be called, check if
         /// your target system has changed and no longer contains the targeted entities or is out of service or cannot be enabled.
         /// As mentioned addons should be stateless with a potentialy long runtime return the LoadState enum immediately (no async).
-        /// In this method log messages should be posted with "self-reaver-<name_of_addon_channelized>. Log levels in order of decresing level of impact and import:
+        /// In this method log messages should be posted with "self-reaver-&lt;name_of_addon_channelized>. Log levels in order of decresing level of impact and import:
         /// "error","warning","info","trace".
         /// Note: errors are only logged if they are serious threats and may cause malfunctioning of the addon, crashes or issues that should be reported back to Reaver
         /// Load should be fast, rely on an the asynchronous messaging state and cannot send telemetry, debugging can only be done via message boxes
         /// The addon will not be loaded in case Load returned false.
-        /// &lt;/summary>
-        /// &lt;returns>&lt;c>true&lt;/c> in case loading was successfull, &lt;c>false&lt;/c> otherwise.&lt;/returns>
+        /// </summary>
+        /// <returns><c>true</c> in case loading was successfull, <c>false</c> otherwise.</returns>
         Tuple<bool, string> IAddonV1.Load(LoadParametersV1 loadParameters)
         {
             // RunAsync reads the logger and telemetry adapters back from this state. Without this
@@ -72,16 +71,15 @@ public static partial class BatteryDrainEvmera
         }
 
         /// <summary>
-        /// &lt;summary>
         /// Call the actual logic of the addon and fix, adapt or block what is found.
         /// Is usally called by the framework after the load method was successfull.
         /// Note: if Load returns false an addon is not called by the framework.
         /// Only post parameters to the asynchronous messagebox state which are needed to call the actual logic directly in the Run method.
         /// Do not re-use messages during the runtime of an addon. If Message<typeparamref name="T"/>.MessageID (including its content!) was posted before return the same result as before.
-        /// Beware of race conditions! Beware of wrong message orders! Ensure consistency! Send telemetry right after &lt;see cref="Run"/> was called and before it finishes.
+        /// Beware of race conditions! Beware of wrong message orders! Ensure consistency! Send telemetry right after <see cref="Run"/> was called and before it finishes.
         /// Log messages then use standards from mjolnir_enums (not from Reaver 1.0!). Use asynchronous communication through a message box to worker agent(s) in case of longer running tasks.
-        /// &lt;/summary>
-        /// &lt;returns>True in case the task is complete or cannot be completed at all though an issue should be fixed, False otherwise.&lt;/returns>
+        /// </summary>
+        /// <returns>True in case the task is complete or cannot be completed at all though an issue should be fixed, False otherwise.</returns>
         Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> IAddonV1.RunAsync()
         {
             // Id and Version are explicit interface members, so the lambdas below reach them
