@@ -136,36 +136,32 @@ namespace Addon.Common
                 this.trackActions = trackActions;
             }
             
-            public override FSharpOption<string> Invoke(Version _arg2)
+            public override FSharpOption<string> Invoke(Version version)
             {
-                // Used only at the end, so a failed path comes back as None rather than as an
-                // exception.
-                FSharpx.Option.MaybeBuilder maybe = FSharpx.Option.maybe;
-                FSharpOption<string> choice;
+                FSharpOption<string> path;
                 string str;
                 try
                 {
                     // If ProgramData is not defined, the text comes back unchanged and the path
                     // then starts with the literal "%ProgramData%".
                     str = System.Environment.ExpandEnvironmentVariables("%ProgramData%");
-                    string str2 = "MelvaTo";
+                    string companyFolder = "MelvaTo";
                     // Invariant culture keeps the folder name free of locale digits or separators.
                     // For example, Build 1234 becomes "1234".
-                    string item2 = _arg2.Build.ToString(CultureInfo.InvariantCulture);
+                    string build = version.Build.ToString(CultureInfo.InvariantCulture);
                     // For example, Build 1234 with suffix "logs" gives MelvaTo\1234\logs.
                     // Path.Combine throws if suffix is null or has invalid path characters, which
                     // sends control to the catch block.
-                    string str3 = Path.Combine(str2, item2, suffix);
+                    string relativePath = Path.Combine(companyFolder, build, suffix);
                     // A rooted suffix makes Path.Combine drop everything before it, so the result
                     // would not sit under ProgramData.
-                    choice = Microsoft.FSharp.Core.FSharpOption<string>.Some(Path.Combine(str, str3));
+                    path = Microsoft.FSharp.Core.FSharpOption<string>.Some(Path.Combine(str, relativePath));
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
                     // Unwraps objects thrown that are not Exception, so the message shows the real
                     // payload.
-                    Exception exception = (Exception)(exception1 is RuntimeWrappedException ? ((RuntimeWrappedException)exception1).WrappedException : exception1);
-                    Exception ex = exception;
+                    Exception ex = (Exception)(exception is RuntimeWrappedException ? ((RuntimeWrappedException)exception).WrappedException : exception);
                     str = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString<Microsoft.FSharp.Core.FSharpFunc<System.Exception, string>>(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<System.Exception, string>, Microsoft.FSharp.Core.Unit, string, string, System.Exception>("Failed to create destination path: %A")).Invoke(ex);
                     // Logging happens only when the parameter state returns parameters. With None,
                     // nothing is written and the error is dropped silently.
@@ -179,9 +175,10 @@ namespace Addon.Common
                     }
                     // null is the F# None here. Callers must treat the missing path as a normal
                     // outcome, not as an error.
-                    choice = null;
+                    path = null;
                 }
-                return maybe.ReturnFrom<string>(choice);
+                // A failed path comes back as None rather than as an exception.
+                return FSharpx.Option.maybe.ReturnFrom<string>(path);
             }
         }
 
@@ -203,9 +200,9 @@ namespace Addon.Common
             /// Short-circuits to None when the adapter reports no version, so no path is built and
             /// nothing is logged.
             /// </summary>
-            public override FSharpOption<string> Invoke(LoadParametersV1 _arg1)
+            public override FSharpOption<string> Invoke(LoadParametersV1 loadParameters)
             {
-                return FSharpx.Option.maybe.Bind<Version, string>(_arg1.reaverAdapter.GetVersion(), new BuildPathFromVersion<T>(addon, suffix, trackActions));
+                return FSharpx.Option.maybe.Bind<Version, string>(loadParameters.reaverAdapter.GetVersion(), new BuildPathFromVersion<T>(addon, suffix, trackActions));
             }
         }
         
