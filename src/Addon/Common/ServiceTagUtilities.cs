@@ -30,32 +30,29 @@ namespace Addon.Common
     {
       try
       {
-        FSharpOption<string> matchValue = appstate.RequestEntry(appstateKey);
+        FSharpOption<string> entry = appstate.RequestEntry(appstateKey);
         // An F# option of None is represented as null, so a null result means the key has no
         // entry; Value is read only after this check.
-        if (matchValue == null)
+        if (entry == null)
         {
           return FSharpChoice<bool, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<string, FSharpOption<string>>("missing_appstate_key", new FSharpOption<string>(ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Failed to get value for appstate key %s")).Invoke(appstateKey)))));
         }
         else
         {
-          FSharpOption<string> matchValue0 = matchValue;
-          string someArg0 = matchValue0.Value;
-          bool outVal;
+          string value = entry.Value;
+          bool parsed;
           // Boolean.TryParse accepts only "True" or "False" in any letter case, with surrounding
           // whitespace allowed; "1", "yes" or an empty string fail and give the failure_parse
           // message.
-          bool success = Boolean.TryParse(someArg0, out outVal);
-          bool someArg1 = outVal;
-          return !success ? FSharpChoice<bool, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<string, FSharpOption<string>>("failure_parse", new FSharpOption<string>(ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Failed to parse string '%s' into a boolean value.")).Invoke(someArg0))))) : FSharpChoice<bool, Utilities.ChoiceMessage>.NewChoice1Of2(someArg1);
+          bool success = Boolean.TryParse(value, out parsed);
+          return !success ? FSharpChoice<bool, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<string, FSharpOption<string>>("failure_parse", new FSharpOption<string>(ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Failed to parse string '%s' into a boolean value.")).Invoke(value))))) : FSharpChoice<bool, Utilities.ChoiceMessage>.NewChoice1Of2(parsed);
         }
       }
       catch (Exception ex)
       {
         // A thrown object that does not derive from Exception reaches here wrapped; unwrapping it
         // keeps the message's exception the one actually thrown.
-        Exception exResult = !(ex is RuntimeWrappedException) ? ex : (Exception) ((RuntimeWrappedException) ex).WrappedException;
-        Exception e = exResult;
+        Exception e = !(ex is RuntimeWrappedException) ? ex : (Exception) ((RuntimeWrappedException) ex).WrappedException;
         return FSharpChoice<bool, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(e, "GetBooleanValueFromAppstate")));
       }
     }
