@@ -33,9 +33,9 @@ namespace Addon.Common
                 // Translation.json.
                 string[] resources = notificationAssembly.GetManifestResourceNames();
 
-                return FSharpx.Choice.bind<string, string, Utilities.ChoiceMessage>(FSharpFunc<string, FSharpChoice<string, Utilities.ChoiceMessage>>.FromConverter((_arg1) => Utilities.useResource<StreamReader, FSharpChoice<string, Utilities.ChoiceMessage>>(Utilities.either, new StreamReader(notificationAssembly.GetManifestResourceStream(_arg1)), FSharpFunc<StreamReader, FSharpChoice<string, Utilities.ChoiceMessage>>.FromConverter((_arg2) =>
+                return FSharpx.Choice.bind<string, string, Utilities.ChoiceMessage>(FSharpFunc<string, FSharpChoice<string, Utilities.ChoiceMessage>>.FromConverter((resourceName) => Utilities.useResource<StreamReader, FSharpChoice<string, Utilities.ChoiceMessage>>(Utilities.either, new StreamReader(notificationAssembly.GetManifestResourceStream(resourceName)), FSharpFunc<StreamReader, FSharpChoice<string, Utilities.ChoiceMessage>>.FromConverter((reader) =>
                 {
-                    string contents = _arg2.ReadToEnd();
+                    string contents = reader.ReadToEnd();
                     // The file's root must be a JSON array of items.
                     IJsonDocument[] items = JsonRuntime.ConvertArray<IJsonDocument>(JsonDocument.Create(new StringReader(contents)), (t) => t);
 
